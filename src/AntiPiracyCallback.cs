@@ -1,0 +1,7 @@
+namespace Syromex.AntiPiracy
+{
+    /// <summary>
+    /// Handler of the CheckPiracy event.
+    /// </summary>
+    public delegate void AntiPiracyCallback(object sender, AntiPiracyEventArgs e);
+}
