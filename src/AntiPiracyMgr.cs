@@ -50,11 +50,22 @@ namespace Syromex.AntiPiracy
         /// </summary>
         NativeMethods.AP_CALLBACK callback;
 
-        static string keyExchangeUrl = "https://antipiracy.example/v1.0/key-exchange";
-        static string keyDecryptDataUrl = "https://antipiracy.example/v1.0/decrypt-data";
+        static string keyExchangeUrl = OnServer("https://antipiracy.example/v1.0/key-exchange");
+        static string keyDecryptDataUrl = OnServer("https://antipiracy.example/v1.0/decrypt-data");
 
-        static string cckeyExchangeUrl = "https://cc-antipiracy.example/v2.0/key-exchange";
-        static string cckeyDecryptDataUrl = "https://cc-antipiracy.example/v1.0/decrypt-data";
+        static string cckeyExchangeUrl = OnServer("https://cc-antipiracy.example/v2.0/key-exchange");
+        static string cckeyDecryptDataUrl = OnServer("https://cc-antipiracy.example/v1.0/decrypt-data");
+
+        /// <summary>
+        /// The environment variable ANTIPIRACY_SERVER, when set, stands for the scheme and host of
+        /// both servers, so http://127.0.0.1:8080 turns the first URL into
+        /// http://127.0.0.1:8080/v1.0/key-exchange. Unset, the URL stays as it is.
+        /// </summary>
+        static string OnServer(string url)
+        {
+            var server = Environment.GetEnvironmentVariable("ANTIPIRACY_SERVER");
+            return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).AbsolutePath;
+        }
 
         /// <summary>
         /// One lock guards native calls, Init, Free and callback delivery. Because it is static, it
