@@ -50,6 +50,12 @@ namespace Syromex.AntiPiracy
         /// </summary>
         NativeMethods.AP_CALLBACK callback;
 
+        /// <summary>
+        /// The environment variable ANTIPIRACY_SERVER, read once. When set, it stands for the
+        /// scheme and host of both servers. Declared before the URLs, whose initializers read it.
+        /// </summary>
+        static readonly string server = Environment.GetEnvironmentVariable("ANTIPIRACY_SERVER");
+
         static string keyExchangeUrl = OnServer("https://antipiracy.example/v1.0/key-exchange");
         static string keyDecryptDataUrl = OnServer("https://antipiracy.example/v1.0/decrypt-data");
 
@@ -57,13 +63,11 @@ namespace Syromex.AntiPiracy
         static string cckeyDecryptDataUrl = OnServer("https://cc-antipiracy.example/v1.0/decrypt-data");
 
         /// <summary>
-        /// The environment variable ANTIPIRACY_SERVER, when set, stands for the scheme and host of
-        /// both servers, so http://127.0.0.1:8080 turns the first URL into
+        /// Puts the url on the server setting, so http://127.0.0.1:8080 turns the first URL into
         /// http://127.0.0.1:8080/v1.0/key-exchange. Unset, the URL stays as it is.
         /// </summary>
         static string OnServer(string url)
         {
-            var server = Environment.GetEnvironmentVariable("ANTIPIRACY_SERVER");
             return string.IsNullOrEmpty(server) ? url : server.TrimEnd('/') + new Uri(url).AbsolutePath;
         }
 
