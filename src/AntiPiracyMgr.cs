@@ -151,7 +151,7 @@ namespace Syromex.AntiPiracy
         bool checkOnline;
 
         // callback event.
-        AntiPiracyCallback q;
+        AntiPiracyCallback checkPiracy;
 
         /// <summary>
         /// Starts native initialisation on the thread pool so that Instance returns at once. Later
@@ -1009,7 +1009,7 @@ namespace Syromex.AntiPiracy
             if (!checking && nowTickCount - callbacktick > 3000)
             {
                 callbacktick = nowTickCount;
-                var handler = q;
+                var handler = checkPiracy;
                 e.ErrorNumber = nErrorNumber;
                 if (handler != null)
                 {
@@ -1061,28 +1061,28 @@ namespace Syromex.AntiPiracy
 
         /// <summary>
         /// Lock-free add and remove. The compare-exchange retries until no other thread has changed
-        /// q between the read and the write.
+        /// checkPiracy between the read and the write.
         /// </summary>
         public event AntiPiracyCallback CheckPiracy
         {
             add
             {
-                AntiPiracyCallback old = q, current;
+                AntiPiracyCallback old = checkPiracy, current;
                 do
                 {
                     current = old;
                     AntiPiracyCallback updated = (AntiPiracyCallback)Delegate.Combine(current, value);
-                    old = Interlocked.CompareExchange(ref q, updated, current);
+                    old = Interlocked.CompareExchange(ref checkPiracy, updated, current);
                 } while (old != current);
             }
             remove
             {
-                AntiPiracyCallback old = q, current;
+                AntiPiracyCallback old = checkPiracy, current;
                 do
                 {
                     current = old;
                     AntiPiracyCallback updated = (AntiPiracyCallback)Delegate.Remove(current, value);
-                    old = Interlocked.CompareExchange(ref q, updated, current);
+                    old = Interlocked.CompareExchange(ref checkPiracy, updated, current);
                 } while (old != current);
             }
         }
