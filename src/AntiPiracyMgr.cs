@@ -745,23 +745,23 @@ namespace Syromex.AntiPiracy
         AntiPiracyResult GetServerText(string url, string text, bool checkAuth, out string outText)
         {
             outText = string.Empty;
-            NameValueCollection n = new NameValueCollection();
+            NameValueCollection form = new NameValueCollection();
 
             if (checkAuth)
             {
                 switch (accountType)
                 {
                     case AccountType.RegCode:
-                        n.Add("auth_type", "1");
+                        form.Add("auth_type", "1");
                         break;
                     case AccountType.WID:
                         // WID and WAF accounts need both uid and funcId. Without them the request
                         // is not sent and ArgumentError is reported.
                         if (!string.IsNullOrEmpty(uid) && !string.IsNullOrEmpty(funcId))
                         {
-                            n.Add("auth_type", "2");
-                            n.Add("uid", uid);
-                            n.Add("device_no", funcId);
+                            form.Add("auth_type", "2");
+                            form.Add("uid", uid);
+                            form.Add("device_no", funcId);
                         }
                         else
                         {
@@ -772,10 +772,10 @@ namespace Syromex.AntiPiracy
                     case AccountType.WAF:
                         if (!string.IsNullOrEmpty(uid) && !string.IsNullOrEmpty(funcId))
                         {
-                            n.Add("auth_type", "3");
-                            n.Add("member_id", uid);
-                            n.Add("function_id", funcId);
-                            n.Add("device_no", clientSign);
+                            form.Add("auth_type", "3");
+                            form.Add("member_id", uid);
+                            form.Add("function_id", funcId);
+                            form.Add("device_no", clientSign);
                         }
                         else
                         {
@@ -786,19 +786,19 @@ namespace Syromex.AntiPiracy
                 }
             }
 
-            n.Add("crypt_text", text);
-            n.Add("app_key", appKey);
+            form.Add("crypt_text", text);
+            form.Add("app_key", appKey);
 
             // Seconds since the Unix epoch, worked out in local time on both sides. For example,
             // 1970-01-01 00:01:40 UTC gives "100".
             DateTime utcBase = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
             var timestamp = Convert.ToString((long)((DateTime.Now - utcBase).TotalSeconds),
                 CultureInfo.InvariantCulture);
-            n.Add("timestamp", timestamp);
+            form.Add("timestamp", timestamp);
 
             // The request is signed with MD5 over text, appKey, timestamp and appSecret joined in
             // that order. The server must join them the same way.
-            n.Add("sign", ComputeMd5Hash(text + appKey + timestamp + appSecret));
+            form.Add("sign", ComputeMd5Hash(text + appKey + timestamp + appSecret));
 
             using (var wc = new WebClientEx(timeout))
             {
@@ -807,7 +807,7 @@ namespace Syromex.AntiPiracy
                 // for DoOnlineCheck.
                 ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidationCallback;
                 wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-                var responseArray = wc.UploadValues(url, n);
+                var responseArray = wc.UploadValues(url, form);
 
                 JsonValue response;
                 using (var reader = new StreamReader(new MemoryStream(responseArray), Encoding.UTF8))
@@ -835,10 +835,10 @@ namespace Syromex.AntiPiracy
 
                 var data = response["data"];
 
-                var errorTimeStamp = (string)data["timestamp"];
+                var replyTimestamp = (string)data["timestamp"];
                 // The server must return the exact timestamp that was sent. A mismatch is treated
                 // as a signature failure, not a network error.
-                if (errorTimeStamp != timestamp)
+                if (replyTimestamp != timestamp)
                 {
                     errorCode = (AntiPiracyErrorCode)30002;
                     return AntiPiracyResult.Failure;
