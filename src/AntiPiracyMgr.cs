@@ -399,7 +399,7 @@ namespace Syromex.AntiPiracy
         /// the values already stored.
         /// </summary>
         public void OnlineCheck(string appKey, string appSecret, AccountType accountType, string user, string pid = "", string uid = "", string funcId = "",
-            string serverText = "", byte[] serverKey = null, ulong saveTscp = 0, byte[] hwinfo = default(byte[]))
+            string serverText = "", byte[] serverKey = null, ulong saveTscp = 0, byte[] hwinfo = null)
         {
             // Any change in identity clears the stored keys before the new values are copied in.
             // This order lets the key arguments of the same call refill what Reset cleared.
@@ -432,7 +432,7 @@ namespace Syromex.AntiPiracy
             {
                 this.saveTscp = saveTscp;
             }
-            if (hwinfo != default(byte[]))
+            if (hwinfo != null)
             {
                 this.hwinfo = hwinfo;
             }
@@ -452,7 +452,7 @@ namespace Syromex.AntiPiracy
         // just use for waf
         public void OnlineCheckWAF(string appKey, string appSecret, AccountType accountType, string user, string pid = "", 
             string uid = "", string funcId = "", string clientSign = "",
-            string serverText = "", byte[] serverKey = null, ulong saveTscp = 0, byte[] hwinfo = default(byte[]))
+            string serverText = "", byte[] serverKey = null, ulong saveTscp = 0, byte[] hwinfo = null)
         {
             this.clientSign = clientSign;
             OnlineCheck(appKey, appSecret, accountType, user, pid,
@@ -477,7 +477,7 @@ namespace Syromex.AntiPiracy
         /// </summary>
         public AntiPiracyResult DoOnlineCheck(string appKey, string appSecret, AccountType accountType, string user,
             string pid, string uid, string funcId,
-            string serverText = "", byte[] serverKey = null, ulong saveTscp = 0, byte[] hwinfo = default(byte[]))
+            string serverText = "", byte[] serverKey = null, ulong saveTscp = 0, byte[] hwinfo = null)
         {
             if (appKey != this.appKey
                 || appSecret != this.appSecret
@@ -508,7 +508,7 @@ namespace Syromex.AntiPiracy
             {
                 this.saveTscp = saveTscp;
             }
-            if (hwinfo != default(byte[]))
+            if (hwinfo != null)
             {
                 this.hwinfo = hwinfo;
             }
@@ -615,7 +615,7 @@ namespace Syromex.AntiPiracy
                 // the closing offline check decides the result.
                 if (!string.IsNullOrEmpty(user) && !string.IsNullOrEmpty(appKey) && !string.IsNullOrEmpty(appSecret))
                 {
-                    string cryptText = string.Empty;
+                    string cryptText;
                     errorCode = KeyExchange(string.Empty, out cryptText);
                     LogHwInfo();
                     if (errorCode != AntiPiracyErrorCode.Ok)
@@ -706,7 +706,7 @@ namespace Syromex.AntiPiracy
                 {
                     if (sslPolicyErrors != SslPolicyErrors.None)
                     {
-                        OnCallback(AntiPiracyResult.Failure, (uint)10004, message);
+                        OnCallback(AntiPiracyResult.Failure, 10004, message);
                     }
                     else
                     {
@@ -723,10 +723,9 @@ namespace Syromex.AntiPiracy
         {
             try
             {
-                byte[] buf = new byte[0];
                 fixed (byte* p = apInfo.hw_info)
                 {
-                    buf = new byte[32];
+                    var buf = new byte[32];
                     Marshal.Copy((IntPtr)p, buf, 0, 32);
                     System.Diagnostics.Trace.WriteLine("hw information:" + Convert.ToBase64String(buf));
                 }
@@ -815,7 +814,7 @@ namespace Syromex.AntiPiracy
                     response = JsonValue.Load(reader);
                 }
 
-                JsonValue codeValue = null;
+                JsonValue codeValue;
                 if (!response.TryGetValue("code", out codeValue))
                 {
                     return AntiPiracyResult.Failure;
@@ -893,7 +892,6 @@ namespace Syromex.AntiPiracy
         {
             lock (syncObject)
             {
-                cryptText = string.Empty;
                 nErrorNumber = NativeMethods.KeyExchange(ref apInfo, user, pid, text, out cryptText);
                 // When init has not succeeded, the stored init error is returned instead of the
                 // native result.
@@ -905,7 +903,6 @@ namespace Syromex.AntiPiracy
         {
             lock (syncObject)
             {
-                serverText = string.Empty;
                 nErrorNumber = NativeMethods.Register(ref apInfo, user, pid, text, out serverText);
                 return inited ? (AntiPiracyErrorCode)nErrorNumber : errorCode;
             }
